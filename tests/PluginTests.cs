@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
@@ -105,6 +106,53 @@ namespace CustomSkillLoss.Tests
             _plugin.SendMessage("OnDestroy");
 
             Assert.Equal(30f, Die(Skills.SkillType.Swords, 40f));
+        }
+
+        [Fact]
+        public void Death_LeavesSkillsAtZeroShareOrLevelUncountedAndUnannounced()
+        {
+            Start("[Combat Skills]\nSwords Loss % = 0\n");
+            _skills.GetSkill(Skills.SkillType.Knives);
+
+            Assert.Equal(40f, Die(Skills.SkillType.Swords, 40f));
+            Assert.DoesNotContain("$msg_skills_lowered", _output.ToString());
+        }
+
+        [Fact]
+        public void Death_WithoutPlayer_ClampsSharesAndGivesUnlistedSkillsFivePercent()
+        {
+            Player.m_localPlayer = null;
+            Start("[Combat Skills]\nAxes Loss % = 150\n");
+            var unlisted = _skills.GetSkill((Skills.SkillType)100);
+            unlisted.m_level = 40f;
+
+            Assert.Equal(0f, Die(Skills.SkillType.Axes, 40f));
+            Assert.Equal(38f, unlisted.m_level);
+            Assert.Contains("Axes Loss % = 100", File.ReadAllText(ConfigPath));
+            // Neither the message nor a warning that it could not be shown.
+            Assert.DoesNotContain("lowered", _output.ToString());
+        }
+
+        [Fact]
+        public void Update_ChecksEveryTwoSecondsAndSkipsWritesWithinThreeSecondsOfAReload()
+        {
+            Start();
+            SetShare("Swords", "50");
+            Frame(1.5f);
+            Assert.Equal(38f, Die(Skills.SkillType.Swords, 40f));
+            Frame(0.5f);
+            Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
+
+            SetShare("Swords", "10");
+            Frame(2f);
+            Thread.Sleep(3000);
+            Frame(2f);
+            Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
+
+            SetShare("Swords", "x");
+            Frame(2f);
+            Assert.Contains("Error checking config file: ", _output.ToString());
+            Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
         }
     }
 }
