@@ -1,6 +1,7 @@
 // Plays the host's part: loads the plug-in as the mod loader does, then one death for each line of
 // input, with the skills and levels that the arguments give (e.g. Swords=40 Run=12.5).
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
@@ -12,12 +13,13 @@ plugin.SendMessage("Awake");
 
 Player.m_localPlayer = new Player();
 var skills = new Skills();
-var types = args.Select(arg => arg.Split('=')).Select(parts =>
+var types = new List<Skills.SkillType>();
+foreach (var parts in args.Select(arg => arg.Split('=')))
 {
     var type = Enum.Parse<Skills.SkillType>(parts[0]);
     skills.GetSkill(type).m_level = float.Parse(parts[1], CultureInfo.InvariantCulture);
-    return type;
-}).ToList();
+    types.Add(type);
+}
 
 var frame = Stopwatch.StartNew();
 while (Console.ReadLine() != null)

@@ -109,10 +109,11 @@ namespace BepInEx.Configuration
             var section = "";
             foreach (var line in File.ReadAllLines(ConfigFilePath).Select(l => l.Trim()))
             {
+                var parts = line.Split(new[] { '=' }, 2);
                 if (line.StartsWith("[") && line.EndsWith("]"))
                     section = line.Substring(1, line.Length - 2);
-                else if (!line.StartsWith("#") && line.Contains("="))
-                    values[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
+                else if (!line.StartsWith("#") && parts.Length == 2)
+                    values[(section, parts[0].Trim())] = parts[1].Trim();
             }
             return values;
         }
