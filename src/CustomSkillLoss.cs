@@ -89,12 +89,10 @@ namespace CustomSkillLoss
                 if (currentWriteTime <= _lastConfigWriteTime)
                     return;
 
-                // A write within 3 s of the last reload is recorded but not applied; its values
-                // stay unread until the file changes again. For example, after a reload at 0 s, an
-                // edit at 2 s is skipped until a later write.
+                // A write within 3 s of the last reload is left for a later check. For example,
+                // after a reload at 0 s, an edit at 2 s is applied by the first check after 3 s.
                 if ((DateTime.Now - _lastConfigReloadTime).TotalSeconds < CONFIG_RELOAD_DEBOUNCE_SECONDS)
                 {
-                    _lastConfigWriteTime = currentWriteTime;
                     return;
                 }
 

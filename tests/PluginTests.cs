@@ -134,24 +134,21 @@ namespace CustomSkillLoss.Tests
         }
 
         [Fact]
-        public void Update_ChecksEveryTwoSecondsAndSkipsWritesWithinThreeSecondsOfAReload()
+        public void Update_ChecksEveryTwoSecondsAndDefersWritesWithinThreeSecondsOfAReload()
         {
             Start();
-            SetShare("Swords", "50");
+            SetShare("Swords", "x");
             Frame(1.5f);
-            Assert.Equal(38f, Die(Skills.SkillType.Swords, 40f));
+            Assert.DoesNotContain("Error checking config file: ", _output.ToString());
             Frame(0.5f);
-            Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
+            Assert.Contains("Error checking config file: ", _output.ToString());
+            Assert.Equal(38f, Die(Skills.SkillType.Swords, 40f));
 
-            SetShare("Swords", "10");
+            SetShare("Swords", "50");
             Frame(2f);
+            Assert.Equal(38f, Die(Skills.SkillType.Swords, 40f));
             Thread.Sleep(3000);
             Frame(2f);
-            Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
-
-            SetShare("Swords", "x");
-            Frame(2f);
-            Assert.Contains("Error checking config file: ", _output.ToString());
             Assert.Equal(20f, Die(Skills.SkillType.Swords, 40f));
         }
     }
