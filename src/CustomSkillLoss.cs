@@ -253,7 +253,7 @@ namespace CustomSkillLoss
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static void ShowSkillsLoweredMessage()
         {
-            ((Character)Player.m_localPlayer).Message(MessageHud.MessageType.TopLeft, "$msg_skills_lowered", 0, (Sprite)null, false);
+            Player.m_localPlayer.Message(MessageHud.MessageType.TopLeft, "$msg_skills_lowered", 0, null, false);
         }
 
         private static bool ProcessSkillData(object skillData, Skills.SkillType skillType)
