@@ -194,8 +194,7 @@ namespace CustomSkillLoss
     {
         static bool Prefix(Skills __instance)
         {
-            var skillsType = typeof(Skills);
-            var skillDataField = skillsType.GetField("m_skillData", BindingFlags.NonPublic | BindingFlags.Instance);
+            var skillDataField = typeof(Skills).GetField("m_skillData", BindingFlags.NonPublic | BindingFlags.Instance);
             
             if (skillDataField == null)
             {
